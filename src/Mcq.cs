@@ -58,7 +58,7 @@ namespace ELDAREN
             return
                 s.Replace(" ?", "\u00A0?")
                  .Replace("ELDAREN Dev", "ELDAREN\u00A0Dev")
-                 .Replace(" !", "\u00A0?")
+                 .Replace(" !", "\u00A0!")
             ;
         }
 
@@ -216,7 +216,7 @@ namespace ELDAREN
             }
             else
             {
-                AnimNextStep();
+                DisplayQuizzTitle(j.quizz.title.label, j.quizz.title.images);
             }
         }
 
@@ -316,11 +316,6 @@ namespace ELDAREN
                 .interactable = false;
               but.onClick.AddListener(() =>
               {
-                  if (this._currentQuestion + 1 >= _questions.Length)
-                  {
-                      return;
-                  }
-
                   foreach (var toggle in viewport.transform.GetComponentsInChildren<Qualee.Answer>())
                   {
                       if (!toggle.IsSelected)

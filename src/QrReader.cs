@@ -92,8 +92,8 @@ namespace ELDAREN
                 throw new Exception("no data controller");
             }
 
-            // Without a controller the scan handler is never hooked, and the method returns before
-            // the scene switch below.
+            // Without a controller the scan handler is never hooked, so only a typed code
+            // (FakeScan) can leave the scene.
             if (QrController == null)
             {
                 return;
@@ -101,13 +101,8 @@ namespace ELDAREN
 
             QrController.OnQrScanFinished += QrScanFinished;
 
+            // Scanning runs until QrScanFinished or FakeScan opens 02.QCM.
             Play();
-
-            // This runs right after scanning starts, so whatever is in the input field is sent at
-            // once and the scene change does not wait for a scan.
-            _dataController.QrCode = this.InputURL.GetComponent<InputField>().text;
-            _dataController.Uuid = SystemInfo.deviceUniqueIdentifier;
-            StartCoroutine(LoadSceneAsync("02.QCM"));
         }
 
         private IEnumerator Example()
