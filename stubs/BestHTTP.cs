@@ -94,9 +94,10 @@ namespace BestHTTP
                 {
                     message.Content = new FormUrlEncodedContent(_fields);
                 }
-                if (HTTPManager.IsCookiesEnabled && HTTPManager.Jar.GetCookieHeader(_uri) != "")
+                var cookie = HTTPManager.IsCookiesEnabled ? HTTPManager.Jar.GetCookieHeader(_uri) : "";
+                if (cookie != "")
                 {
-                    message.Headers.Add("Cookie", HTTPManager.Jar.GetCookieHeader(_uri));
+                    message.Headers.Add("Cookie", cookie);
                 }
                 using (var answer = await HTTPManager.Client.SendAsync(message))
                 {

@@ -164,7 +164,7 @@ public class GameTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public void Job10_AjaxGetThenGetThenPostThroughTheCsrfCheck()
+    public void Job10_AjaxGetAndGetThenPostThroughTheCsrfCheck()
     {
         new Player(_url);
         var ajax = new Ajax<JsonTranslations>();

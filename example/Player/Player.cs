@@ -138,11 +138,13 @@ namespace ELDAREN.Example
             foreach (var shown in Shown()?.GetComponentsInChildren<Transform>() ?? new Transform[0])
             {
                 var label = shown.GetComponentInChildren<Text>()?.text;
+                var button = shown.GetComponent<Button>();
                 var image = shown.GetComponent<Image>();
+                var input = shown.GetComponent<InputField>();
                 var camera = shown.GetComponent<QRCodeDecodeController>();
-                if (shown.GetComponent<Button>() != null)
+                if (button != null)
                 {
-                    screen.AppendLine("[" + label + "] " + (shown.GetComponent<Button>().interactable ? "can be pressed" : "can't be pressed"));
+                    screen.AppendLine("[" + label + "] " + (button.interactable ? "can be pressed" : "can't be pressed"));
                 }
                 else if (shown.GetComponent<Toggle>() != null)
                 {
@@ -156,9 +158,9 @@ namespace ELDAREN.Example
                 {
                     screen.AppendLine(image.overrideSprite == null ? "image: none" : "image: " + image.overrideSprite.texture.width + "x" + image.overrideSprite.texture.height);
                 }
-                else if (shown.GetComponent<InputField>() != null)
+                else if (input != null)
                 {
-                    screen.AppendLine("input: " + shown.GetComponent<InputField>().text);
+                    screen.AppendLine("input: " + input.text);
                 }
                 else if (camera != null)
                 {

@@ -37,10 +37,11 @@ namespace QuizServer
                 }
 
                 JsonNode answer;
-                if (path.Length == 2 && path[0] == "media" && File.Exists(Path.Combine(AppContext.BaseDirectory, "media", path[1])))
+                var image = path.Length == 2 && path[0] == "media" ? Path.Combine(AppContext.BaseDirectory, "media", path[1]) : null;
+                if (image != null && File.Exists(image))
                 {
                     response.ContentType = "image/png";
-                    await response.SendFileAsync(Path.Combine(AppContext.BaseDirectory, "media", path[1]));
+                    await response.SendFileAsync(image);
                     return;
                 }
                 else if (path.Length == 4 && path[0] == "mobile-device" && path[1] == "quizz")
