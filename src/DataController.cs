@@ -77,7 +77,7 @@ namespace ELDAREN
                     new Parameter() {name = "mobile", value = Uuid},
                 },
                 TryDisplayFatalError,
-                () => _fatalErrors[FatalError.GetResponseIsNull],
+                () => _fatalErrors[FatalError.PostResponseIsNull],
                 () => _fatalErrors[FatalError.ConversionProblem1],
                 () => _fatalErrors[FatalError.NoCookies],
                 new JsonLoginAnswerSerializer());
@@ -99,7 +99,7 @@ namespace ELDAREN
                     new Parameter() {name = "token", value = Token},
                 },
                 TryDisplayFatalError,
-                () => _fatalErrors[FatalError.GetResponseIsNull],
+                () => _fatalErrors[FatalError.PostResponseIsNull],
                 () => _fatalErrors[FatalError.ConversionProblem1],
                 () => _fatalErrors[FatalError.NoCookies]
                 );
@@ -131,7 +131,7 @@ namespace ELDAREN
                     new Parameter() {name = "trans", value = JsonUtility.ToJson(tr)},
                 },
                 TryDisplayFatalError,
-                () => _fatalErrors[FatalError.GetResponseIsNull],
+                () => _fatalErrors[FatalError.PostResponseIsNull],
                 () => _fatalErrors[FatalError.ConversionProblem1],
                 () => _fatalErrors[FatalError.NoCookies]
                 );

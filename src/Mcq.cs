@@ -125,13 +125,17 @@ namespace ELDAREN
                 new Uri(uri)
                 , (HTTPRequest request, HTTPResponse response) =>
                 {
-                    var texture = new Texture2D(0, 0);
-                    texture.LoadImage(response.Data);
-                    image.overrideSprite = Sprite.Create(
-                        texture
-                        , new Rect(0.0f, 0.0f, texture.width, texture.height)
-                        , new Vector2(0.5f, 0.5f)
-                    );
+                    // A failed download leaves the image blank, and the flow goes on.
+                    if (response != null && response.IsSuccess)
+                    {
+                        var texture = new Texture2D(0, 0);
+                        texture.LoadImage(response.Data);
+                        image.overrideSprite = Sprite.Create(
+                            texture
+                            , new Rect(0.0f, 0.0f, texture.width, texture.height)
+                            , new Vector2(0.5f, 0.5f)
+                        );
+                    }
                     if (call != null)
                     {
                         call();
@@ -300,7 +304,7 @@ namespace ELDAREN
                     showCb
                       .interactable = true;
 
-                    tgA.IsSelected = true;
+                    tgA.IsSelected = a_;
                 });
                 Debug.Log("CleanFr(a.label)=" + CleanFr(a.label));
                 tg.GetComponentInChildren<Text>().text = CleanFr(a.label);

@@ -78,9 +78,16 @@ namespace ELDAREN
         {
             set
             {
-                // Setting the base rebuilds the prefixed URLs at once, so they always follow the
-                // latest base.
+                // Setting the base rebuilds the URLs at once, as Start builds them, so they always
+                // follow the latest base.
                 this._v[K.BaseUrl].Orig = value;
+                foreach (var kv in this._v)
+                {
+                    if (kv.Key != K.BaseUrl)
+                    {
+                        kv.Value.Curr = value + "/" + kv.Value.Orig + "/";
+                    }
+                }
                 UpdateTranslations();
             }
             get

@@ -113,7 +113,7 @@ namespace BestHTTP
                             }
                         }
                     }
-                    return new HTTPResponse(await answer.Content.ReadAsByteArrayAsync(), cookies);
+                    return new HTTPResponse(await answer.Content.ReadAsByteArrayAsync(), cookies, answer.IsSuccessStatusCode);
                 }
             }
             catch (Exception)
@@ -132,15 +132,21 @@ namespace BestHTTP
         /// </summary>
         public List<Cookie> Cookies { get; private set; }
 
+        /// <summary>
+        /// True when the status code is 2xx.
+        /// </summary>
+        public bool IsSuccess { get; private set; }
+
         public string DataAsText
         {
             get { return Encoding.UTF8.GetString(Data); }
         }
 
-        public HTTPResponse(byte[] data, List<Cookie> cookies)
+        public HTTPResponse(byte[] data, List<Cookie> cookies, bool isSuccess)
         {
             Data = data;
             Cookies = cookies;
+            IsSuccess = isSuccess;
         }
     }
 }

@@ -528,6 +528,24 @@ namespace UnityEngine.UI
     public class Toggle : Selectable
     {
         public UnityEvent<bool> onValueChanged = new UnityEvent<bool>();
+
+        private bool _isOn;
+
+        /// <summary>
+        /// Switching the toggle tells onValueChanged its new state.
+        /// </summary>
+        public bool isOn
+        {
+            get { return _isOn; }
+            set
+            {
+                if (_isOn != value)
+                {
+                    _isOn = value;
+                    onValueChanged.Invoke(value);
+                }
+            }
+        }
     }
 
     public class InputField : Component

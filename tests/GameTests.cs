@@ -108,7 +108,7 @@ public class GameTests : IClassFixture<ServerFixture>
     [InlineData("", "NOPE", "Fatal error", "Server didn't sent good information to go further.")]
     [InlineData("", "ANON", "Fatal error", "For safety reasons we can't continue.")]
     [InlineData("/nowhere", "DEMO", "Unexpected error", "Unexpected answer from the server (1)")]
-    [InlineData(null, "DEMO", "Unexpected error", "?? Get response is null")]
+    [InlineData(null, "DEMO", "Unexpected error", "?? Post response is null")]
     public void Job5_RefusedOrBrokenLoginShowsAnErrorThatQuits(string path, string code, string title, string detail)
     {
         var player = LoggedIn(path == null ? ClosedUrl() : _url + path, code);
@@ -133,6 +133,8 @@ public class GameTests : IClassFixture<ServerFixture>
     {
         var player = LoggedIn(_url, "DEMO");
         player.Do("press");
+        player.Do("choose 2");
+        player.Do("choose 2");
         player.Do("choose 1");
         Assert.EndsWith("[Ok] can be pressed\n", player.Screen());
         player.Do("press");

@@ -19,6 +19,7 @@ public class TransTests
 
         t.BaseUrl = "http://two";
         Assert.Equal("http://two/en/j/trans", t[Trans.K.UrlTrans]);
+        Assert.Equal("http://two/mobile-device/quizz/login/", t[Trans.K.UrlLogin]);
 
         t[Trans.K.UrlQuestions] = "http://three/questions";
         Assert.Equal("http://three/questions", t[Trans.K.UrlQuestions]);

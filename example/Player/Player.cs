@@ -123,7 +123,8 @@ namespace ELDAREN.Example
                     }
                     break;
                 case "choose":
-                    Shown().GetComponentsInChildren<Toggle>()[int.Parse(text) - 1].onValueChanged.Invoke(true);
+                    var toggle = Shown().GetComponentsInChildren<Toggle>()[int.Parse(text) - 1];
+                    toggle.isOn = !toggle.isOn;
                     break;
                 default:
                     throw new ArgumentException("the commands: type TEXT, scan TEXT, press, choose N, quit");
