@@ -140,9 +140,8 @@ namespace ELDAREN
 
             foreach (var kv in this._v)
             {
-                // Key 0 is K.BaseUrl, the first enum member, so the base itself is not prefixed
-                // with itself.
-                if (kv.Key == 0)
+                // The base itself is not prefixed with itself.
+                if (kv.Key == K.BaseUrl)
                 {
                     continue;
                 }
