@@ -148,21 +148,20 @@ namespace ELDAREN
         {
             NextPanelCleanup();
 
-            var navar = Instantiate(ErrorContainer, NextPanel().transform);
-            var ouaip = navar
+            var container = Instantiate(ErrorContainer, NextPanel().transform);
+            var viewport = container
               .GetComponentsInChildren<Transform>()
               .Where((Transform child) => child.gameObject.name == "ViewPort")
               .Select((Transform child) => child.gameObject)
+              .FirstOrDefault()
             ;
-
-            var viewport = ouaip.FirstOrDefault();
 
             if (viewport != null)
             {
-                var title2 = Instantiate(ErrorTitle, viewport.transform);
-                title2.GetComponent<Text>().alignment = TextAnchor.MiddleCenter;
-                title2.GetComponent<Text>().text = CleanFr(title);
-                var rt = title2.GetComponent<RectTransform>();
+                var titleText = Instantiate(ErrorTitle, viewport.transform);
+                titleText.GetComponent<Text>().alignment = TextAnchor.MiddleCenter;
+                titleText.GetComponent<Text>().text = CleanFr(title);
+                var rt = titleText.GetComponent<RectTransform>();
                 rt.sizeDelta = new Vector2(rt.sizeDelta.x, 100);
 
                 var text = Instantiate(ErrorText, viewport.transform);
@@ -230,8 +229,8 @@ namespace ELDAREN
 
             var q = Instantiate(QPrefab, NextPanel().transform);
 
-            var children = q.GetComponentsInChildren<Transform>();
-            var viewport = children
+            var viewport = q
+              .GetComponentsInChildren<Transform>()
               .Where((Transform child) => child.gameObject.name == "ViewPort")
               .Select((Transform child) => child.gameObject)
               .FirstOrDefault()
@@ -252,18 +251,18 @@ namespace ELDAREN
                 DownloadImage(_t.BaseUrl + img, qi, null);
             }
 
-            var qt = Instantiate(QThemePrefab, viewport.transform);
-            qt.GetComponent<Text>().text = question.theme;
-            var rt = qt.GetComponent<RectTransform>();
-            rt.sizeDelta = new Vector2(rt.sizeDelta.x, 100);
+            var theme = Instantiate(QThemePrefab, viewport.transform);
+            theme.GetComponent<Text>().text = question.theme;
+            var themeRect = theme.GetComponent<RectTransform>();
+            themeRect.sizeDelta = new Vector2(themeRect.sizeDelta.x, 100);
 
-            var qt2 = Instantiate(QTitlePrefab, viewport.transform);
-            qt2.GetComponent<Text>().alignment = TextAnchor.MiddleLeft;
-            qt2.GetComponent<Text>().text = CleanFr(question.title);
-            var rt2 = qt2.GetComponent<RectTransform>();
-            rt2.sizeDelta = new Vector2(rt2.sizeDelta.x, 300);
+            var title = Instantiate(QTitlePrefab, viewport.transform);
+            title.GetComponent<Text>().alignment = TextAnchor.MiddleLeft;
+            title.GetComponent<Text>().text = CleanFr(question.title);
+            var titleRect = title.GetComponent<RectTransform>();
+            titleRect.sizeDelta = new Vector2(titleRect.sizeDelta.x, 300);
 
-            var qo = qt2.GetComponent<Qualee.Question>();
+            var qo = title.GetComponent<Qualee.Question>();
             qo.Id = question.question_id;
             qo.DatetimeDisplayed = DateTimeUtcToIso8601();
                         
@@ -293,18 +292,18 @@ namespace ELDAREN
                 }
                 tgA.Question = qo;
                 tgA.Id = a.answer_id;
-                tgToggle.onValueChanged.AddListener((bool a_) =>
+                tgToggle.onValueChanged.AddListener((bool isOn) =>
                 {
-                    var showCb = viewport
+                    var button = viewport
                       .transform
                       .GetComponentInChildren<Button>();
 
-                    showCb
+                    button
                       .GetComponentInChildren<Text>().text = "Ok";
-                    showCb
+                    button
                       .interactable = true;
 
-                    tgA.IsSelected = a_;
+                    tgA.IsSelected = isOn;
                 });
                 Debug.Log("CleanFr(a.label)=" + CleanFr(a.label));
                 tg.GetComponentInChildren<Text>().text = CleanFr(a.label);
