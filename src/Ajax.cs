@@ -115,7 +115,7 @@ namespace ELDAREN {
         /// </summary>
         private void GetFinished(HTTPRequest request, HTTPResponse response)
         {
-            Debug.Log($"GetFinished: entering ...");
+            Debug.Log("GetFinished: entering ...");
             DebugResponseCookies(response);
             // A null _urlPost means only Get was called, so the GET body is itself the result.
             // GetThenPost sets _urlPost before calling Get, which sends the flow into the POST
@@ -152,10 +152,10 @@ namespace ELDAREN {
             
             _csrfmiddlewaretoken = c.Value;
 
-            var request2= new HTTPRequest(new Uri(_urlPost), HTTPMethods.Post, true, true, PostFinished);
+            var postRequest = new HTTPRequest(new Uri(_urlPost), HTTPMethods.Post, true, true, PostFinished);
             
             Debug.Log($"_csrfmiddlewaretoken = {(_csrfmiddlewaretoken != null ? "***" : "null")}");
-            request2.AddField($"csrfmiddlewaretoken", _csrfmiddlewaretoken);
+            postRequest.AddField("csrfmiddlewaretoken", _csrfmiddlewaretoken);
             
             //adding user fields
             if (_cbPostParameters!=null)
@@ -164,13 +164,13 @@ namespace ELDAREN {
                 // as they are at that moment.
                 foreach (var field in _cbPostParameters())
                 {
-                    request2.AddField(field.name, field.value);
+                    postRequest.AddField(field.name, field.value);
                 }
             }
 
             Debug.Log("r.Send();...");
             
-            request2.Send();
+            postRequest.Send();
         }
 
         public void Get(string url, 
@@ -183,7 +183,7 @@ namespace ELDAREN {
             IJsonSerializer<T> serializer = null)
         {
             RaiseExceptionIfNull(url, "Url get");
-            RaiseExceptionIfNull(cbAjaxFinished, $"Callback Ajax finished");
+            RaiseExceptionIfNull(cbAjaxFinished, "Callback Ajax finished");
             RaiseExceptionIfNull(cbErrorMessageGetResponseIsNull, "Error msg get");
             RaiseExceptionIfNull(cbErrorMessageConversionProblem, "Error conv.");
             RaiseExceptionIfNull(cbGetMsgNoCookies, "Error msg no cookies");
@@ -199,9 +199,9 @@ namespace ELDAREN {
             
             
             
-            var r = new HTTPRequest(new Uri(url), HTTPMethods.Get, true, true, GetFinished);
+            var request = new HTTPRequest(new Uri(url), HTTPMethods.Get, true, true, GetFinished);
             
-            r.Send();
+            request.Send();
         }
 
         /// <summary>
@@ -273,7 +273,7 @@ namespace ELDAREN {
             _serializer = serializer;
             
             //POST
-            var r2= new HTTPRequest(new Uri(_urlPost), HTTPMethods.Post, true, true, PostFinished);
+            var request = new HTTPRequest(new Uri(_urlPost), HTTPMethods.Post, true, true, PostFinished);
             
             Debug.Log($"_csrfmiddlewaretoken = {(_csrfmiddlewaretoken != null ? "***" : "null")}");
             
@@ -282,7 +282,7 @@ namespace ELDAREN {
             // sent empty.
             if (_csrfmiddlewaretoken!=null)
             {
-                r2.AddField($"csrfmiddlewaretoken", _csrfmiddlewaretoken);
+                request.AddField("csrfmiddlewaretoken", _csrfmiddlewaretoken);
             }
             else
             {
@@ -294,11 +294,11 @@ namespace ELDAREN {
             {
                 foreach (var field in cbPostParameters())
                 {
-                    r2.AddField(field.name, field.value);
+                    request.AddField(field.name, field.value);
                 }
             }
             
-            r2.Send();
+            request.Send();
         }
     }
 }
