@@ -79,7 +79,7 @@ namespace ELDAREN
 
         public void FakeScan()
         {
-            _dataController.QrCode = this.InputURL.GetComponent<InputField>().text;
+            _dataController.QrCode = this.InputURL.text;
             _dataController.Uuid = SystemInfo.deviceUniqueIdentifier;
             StartCoroutine(LoadSceneAsync("02.QCM"));
         }
@@ -105,13 +105,13 @@ namespace ELDAREN
             Play();
         }
 
-        private IEnumerator Example()
+        private IEnumerator DelayedFakeScan()
         {
             // The typed code is read after a one second delay.
             yield return new WaitForSeconds(1);
 
 
-            _dataController.QrCode = this.InputURL.GetComponent<InputField>().text;
+            _dataController.QrCode = this.InputURL.text;
             _dataController.Uuid = SystemInfo.deviceUniqueIdentifier;
             StartCoroutine(LoadSceneAsync("02.QCM"));
         }
