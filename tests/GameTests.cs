@@ -29,7 +29,7 @@ public class ServerFixture : IDisposable
 }
 
 /// <summary>
-/// The jobs of the game, through the scripts as the player joins them.
+/// What the game does, through the scripts as the player joins them.
 /// </summary>
 public class GameTests : IClassFixture<ServerFixture>
 {
@@ -58,7 +58,7 @@ public class GameTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public void Job1_StartUpKeepsThePersistentObjectAndOpensTheScanner()
+    public void StartUpKeepsThePersistentObjectAndOpensTheScanner()
     {
         var player = new Player(_url);
         var trans = GameObject.FindObjectOfType<Trans>();
@@ -68,7 +68,7 @@ public class GameTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public void Job2_ScannedCodeIsStoredAndOpensTheQuiz()
+    public void ScannedCodeIsStoredAndOpensTheQuiz()
     {
         var player = new Player(_url);
         var camera = GameObject.FindObjectOfType<QRCodeDecodeController>();
@@ -87,7 +87,7 @@ public class GameTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public void Job3_TypedCodeIsStoredAndOpensTheQuiz()
+    public void TypedCodeIsStoredAndOpensTheQuiz()
     {
         LoggedIn(_url, "DEMO");
         var dataController = GameObject.FindObjectOfType<DataController>();
@@ -97,7 +97,7 @@ public class GameTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public void Job4_LoginShowsTheQuizTitle()
+    public void LoginShowsTheQuizTitle()
     {
         var player = LoggedIn(_url, "DEMO");
         Assert.NotEmpty(GameObject.FindObjectOfType<DataController>().Token);
@@ -109,7 +109,7 @@ public class GameTests : IClassFixture<ServerFixture>
     [InlineData("", "ANON", "Fatal error", "For safety reasons we can't continue.")]
     [InlineData("/nowhere", "DEMO", "Unexpected error", "Unexpected answer from the server (1)")]
     [InlineData(null, "DEMO", "Unexpected error", "?? Post response is null")]
-    public void Job5_RefusedOrBrokenLoginShowsAnErrorThatQuits(string path, string code, string title, string detail)
+    public void RefusedOrBrokenLoginShowsAnErrorThatQuits(string path, string code, string title, string detail)
     {
         var player = LoggedIn(path == null ? ClosedUrl() : _url + path, code);
         Assert.StartsWith("== 02.QCM\n" + title + "\n", player.Screen());
@@ -120,7 +120,7 @@ public class GameTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public void Job6_FirstQuestionShowsWithAButtonThatCantBePressed()
+    public void FirstQuestionShowsWithAButtonThatCantBePressed()
     {
         var player = LoggedIn(_url, "DEMO");
         player.Do("press");
@@ -129,7 +129,7 @@ public class GameTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public void Job7_AnswersAreRecordedThroughTheLastQuestion()
+    public void AnswersAreRecordedThroughTheLastQuestion()
     {
         var player = LoggedIn(_url, "DEMO");
         player.Do("press");
@@ -155,7 +155,7 @@ public class GameTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public void Job8_TranslationsComeInTheCurrentLanguage()
+    public void TranslationsComeInTheCurrentLanguage()
     {
         new Player(_url);
         GameObject.FindObjectOfType<Trans>().SetLanguage("en");
@@ -166,7 +166,7 @@ public class GameTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public void Job10_AjaxGetAndGetThenPostThroughTheCsrfCheck()
+    public void AjaxGetAndGetThenPostThroughTheCsrfCheck()
     {
         new Player(_url);
         var ajax = new Ajax<JsonTranslations>();
@@ -186,7 +186,7 @@ public class GameTests : IClassFixture<ServerFixture>
     [InlineData(false, "/media/blank.png", "conversion")]
     [InlineData(false, null, "get")]
     [InlineData(true, "/media/blank.png", "no cookies")]
-    public void Job10_AjaxFailuresEndInTheCallersMessage(bool thenPost, string path, string message)
+    public void AjaxFailuresEndInTheCallersMessage(bool thenPost, string path, string message)
     {
         new Player(_url);
         var urlGet = path == null ? ClosedUrl() : _url + path;
@@ -206,7 +206,7 @@ public class GameTests : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public void Job11_QuizSceneWithoutThePersistentSceneLoadsIt()
+    public void QuizSceneWithoutThePersistentSceneLoadsIt()
     {
         new Player(_url);
         Engine.Boot("02.QCM");

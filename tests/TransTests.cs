@@ -5,7 +5,7 @@ using Xunit;
 public class TransTests
 {
     [Fact]
-    public void Job9_LanguageAndBaseUrlRebuildTheUrls()
+    public void LanguageAndBaseUrlRebuildTheUrls()
     {
         var t = new GameObject("Persistent").AddComponent<Trans>();
         t.BaseUrl = "http://one";
